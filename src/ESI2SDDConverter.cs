@@ -153,10 +153,9 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                         xmlDoc.Load(xmlTextReaderSafetyModule);
 
                         EtherCATInfoDescriptionsModule safetyModuleTMP = new EtherCATInfoDescriptionsModule(xmlDoc, _exFactory);
-                        // ModuleIdent reads the ModuleOrderIdent attribute of
-                        // Descriptions/Devices/Device inside the module. The test is
-                        // case-sensitive and exact, and it runs after the attribute has been
-                        // trimmed.
+                        // ModuleIdent reads the ModuleIdent attribute of Type inside the
+                        // module. The test is case-sensitive and exact, and it runs after the
+                        // attribute has been trimmed.
                         if (safetyModuleTMP != null && safetyModuleTMP.Type != null && safetyModuleTMP.Type.ModuleIdent == stModuleIdent)
                         {
                             // search for the first occurance of a '>' and read over it!

@@ -644,7 +644,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
 
                                     if (objectItem.Info != null)
                                     {
-                                        SubItemType subItemFound = null;
+                                        ObjectInfoTypeSubItem subItemFound = null;
                                         if (subItemTypetypeFound != null)
                                         {
                                             // search for name

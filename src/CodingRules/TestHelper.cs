@@ -1,0 +1,26 @@
+namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.CodingRules
+{
+    /// <summary>
+    /// Lets a test change data while the converter runs. Nothing outside the tests implements it.
+    /// </summary>
+    public interface IDataManipulationManager
+    {
+        object ManipulateIncomingObject(object value, string id);
+    }
+
+    [ConditionalActivateMessages("AP.Safety")]
+    public static class TestHelper
+    {
+        /// <summary>
+        /// Null unless a test sets it.
+        /// </summary>
+        public static IDataManipulationManager DataManipulationManager { get; set; }
+
+        /// <summary>
+        /// Called by every else-branch with nothing to do, as the coding rules ask for one.
+        /// </summary>
+        public static void DoNothingButRespectCodingRules()
+        {
+        }
+    }
+}
