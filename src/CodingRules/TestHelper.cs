@@ -11,10 +11,22 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.CodingRules
     [ConditionalActivateMessages("AP.Safety")]
     public static class TestHelper
     {
+        private static IDataManipulationManager _dataManipulationManager;
+
         /// <summary>
         /// Null unless a test sets it.
         /// </summary>
-        public static IDataManipulationManager DataManipulationManager { get; set; }
+        public static IDataManipulationManager DataManipulationManager
+        {
+            get
+            {
+                return _dataManipulationManager;
+            }
+            set
+            {
+                _dataManipulationManager = value;
+            }
+        }
 
         /// <summary>
         /// Called by every else-branch with nothing to do, as the coding rules ask for one.
