@@ -696,7 +696,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                                                     case ItemsChoiceType1.DefaultValue:
                                                         _exFactory.Assert(!bDefaultSpecified, ErrorID.ESIXmlError, ErrorDetail.InvalidSubItemInfo);
                                                         // String values may be decimal or "#x"-prefixed hex.
-                                                        GetHexValueLong(subItemFound.Info.Items[i].ToString(), out lDefaultValue);
+                                                        _exFactory.Assert(GetHexValueLong(subItemFound.Info.Items[i].ToString(), out lDefaultValue), ErrorID.ESIXmlError, ErrorDetail.InvalidSubItemInfo);
                                                         bDefaultSpecified = true;
                                                         break;
                                                     case ItemsChoiceType1.MaxData:
@@ -710,7 +710,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                                                         break;
                                                     case ItemsChoiceType1.MaxValue:
                                                         _exFactory.Assert(!bMaxSpecified, ErrorID.ESIXmlError, ErrorDetail.InvalidSubItemInfo);
-                                                        GetHexValueLong(subItemFound.Info.Items[i].ToString(), out lMaxValue);
+                                                        _exFactory.Assert(GetHexValueLong(subItemFound.Info.Items[i].ToString(), out lMaxValue), ErrorID.ESIXmlError, ErrorDetail.InvalidSubItemInfo);
                                                         bMaxSpecified = true;
                                                         break;
                                                     case ItemsChoiceType1.MinData:
@@ -724,7 +724,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                                                         break;
                                                     case ItemsChoiceType1.MinValue:
                                                         _exFactory.Assert(!bMinSpecified, ErrorID.ESIXmlError, ErrorDetail.InvalidSubItemInfo);
-                                                        GetHexValueLong(subItemFound.Info.Items[i].ToString(), out lMinValue);
+                                                        _exFactory.Assert(GetHexValueLong(subItemFound.Info.Items[i].ToString(), out lMinValue), ErrorID.ESIXmlError, ErrorDetail.InvalidSubItemInfo);
                                                         bMinSpecified = true;
                                                         break;
                                                     default:

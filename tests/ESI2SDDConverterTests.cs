@@ -238,6 +238,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.Tests
         [Theory]
         [InlineData("<MaxValue>1000</MaxValue>", "", "InvalidMinMax")]
         [InlineData("<Type>DT8000EN04</Type>", "<Type>DT8000EN05</Type>", "DataTypeNotFound")]
+        [InlineData("<DefaultValue>#x000A</DefaultValue>", "<DefaultValue>0x000A</DefaultValue>", "InvalidSubItemInfo")]
         public void RejectsAnInvalidProfile(string stFrom, string stTo, string stExpected)
         {
             AssertBroken(stFrom, stTo, stExpected);

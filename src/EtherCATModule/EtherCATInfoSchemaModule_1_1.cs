@@ -8,11 +8,11 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.EtherCATModule
     /// Wraps the root element of one standalone "&lt;Module&gt;" document.
     /// </summary>
     [ConditionalActivateMessages("AP.Safety")]
-    internal class EtherCATInfoDescriptionsModule : AbstractXMLType
+    internal class EtherCATInfoDescriptionsModule_1_1 : AbstractXMLType
     {
         private DeviceEntryType _device;
         
-        public EtherCATInfoDescriptionsModule(XmlDocument xmldoc, ExceptionFactory exfactory)
+        public EtherCATInfoDescriptionsModule_1_1(XmlDocument xmldoc, ExceptionFactory exfactory)
             : base(xmldoc.DocumentElement, exfactory)
         {
         }
