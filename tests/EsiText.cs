@@ -35,12 +35,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.Tests
         {
             string stBody = "<Type ModuleIdent=\"" + stIdent + "\">Module</Type>" + stInner + "</Module>";
             uint crc = System.IO.Hashing.Crc32.HashToUInt32(Encoding.UTF8.GetBytes(stBody));
-            return "<Module Crc32=\"" + Crc32Of(crc) + "\">" + stBody;
-        }
-
-        internal static string Crc32Of(uint crc)
-        {
-            return "#x" + crc.ToString("X8");
+            return "<Module Crc32=\"#x" + crc.ToString("X8") + "\">" + stBody;
         }
 
         internal static string Esi(params string[] modules)
