@@ -140,10 +140,10 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                     {
                         // we found the end of a module description
                         // we will create an new MemoryStream till this position
-                        MemoryStream byMemStmTemplate = new MemoryStream(byNativeDataSource, iModulPosStart, i + byModuleEnd.Length - iModulPosStart);
+                        MemoryStream memStmModule = new MemoryStream(byNativeDataSource, iModulPosStart, i + byModuleEnd.Length - iModulPosStart);
 
                         // first create a reader on the module description
-                        XmlTextReader xmlTextReaderSafetyModule = new XmlTextReader(new StreamReader(byMemStmTemplate, xmlTextReader.Encoding));
+                        XmlTextReader xmlTextReaderSafetyModule = new XmlTextReader(new StreamReader(memStmModule, xmlTextReader.Encoding));
                         xmlTextReaderSafetyModule.XmlResolver = null;
                         // next convert to xmldocument
                         XmlDocument xmlDoc = new XmlDocument();
@@ -300,8 +300,8 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
             string stCRCFilesource = string.Format("{0}, {1}, {2}", Path.GetFileName(stNativeDesc), stDeviceName, safetymodule.Crc32);
             string stModuleInfo = GetCreatorInfo();
 
-            SDDBuilder _sdd = new SDDBuilder(_exFactory);
-            safety_device_facet safetyfacet = _sdd.CreateSafeXML(stDeviceName, Path.GetFileName(stSDDFile), stCRCFilesource, stModuleInfo, safetymodule, out byParamData);
+            SDDBuilder sddBuilder = new SDDBuilder(_exFactory);
+            safety_device_facet safetyfacet = sddBuilder.CreateSafeXML(stDeviceName, Path.GetFileName(stSDDFile), stCRCFilesource, stModuleInfo, safetymodule, out byParamData);
 
             byte[] data = CreateXmlData(safetyfacet);
 
@@ -324,8 +324,8 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
         private string GetCreatorInfo()
         {
             // return infos about the creator
-            Assembly assembly1 = Assembly.GetAssembly(this.GetType());
-            AssemblyName assemblyname = assembly1.GetName();
+            Assembly assembly = Assembly.GetAssembly(this.GetType());
+            AssemblyName assemblyname = assembly.GetName();
 
             string stModuleInfo = string.Format("{0}, V{1}", assemblyname.Name, assemblyname.Version);
 
