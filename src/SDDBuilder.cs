@@ -430,7 +430,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                 else
                 {
                     TestHelper.DoNothingButRespectCodingRules();
-                    bool nAcycleTimeParamFound = false;
+                    bool nSafeInDataTypParamFound = false;
                     bool nWdTimeParamFound = false;
                     bool nFailsafeDataParamFound = false;
                     uint uiOffset = 0;
@@ -461,9 +461,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                                     break;
                                 case 0x7: // SafeInDataTyp
                                     _exFactory.Assert(pdoEntry.BitLen == BITS16 && uiOffset == 0, ErrorID.ESIXmlError, ErrorDetail.InvalidConnectionParamLength);
-                                    // The SafeInDataTyp entry (0x7) sets the flag named after the
-                                    // acyclic time.
-                                    nAcycleTimeParamFound = true;
+                                    nSafeInDataTypParamFound = true;
                                     break;
                                 case 0x8: // SafeOutDataTyp
                                     _exFactory.Assert(pdoEntry.BitLen == BITS16 && uiOffset == BITS32, ErrorID.ESIXmlError, ErrorDetail.InvalidConnectionParamLength);
@@ -501,7 +499,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
 
                     // Each non-SRA PDO must contain all three connection parameters. Otherwise
                     // conversion stops.
-                    _exFactory.Assert(nWdTimeParamFound && nAcycleTimeParamFound && nFailsafeDataParamFound, ErrorID.ESIXmlError, ErrorDetail.MissingConnectionParameter);
+                    _exFactory.Assert(nWdTimeParamFound && nSafeInDataTypParamFound && nFailsafeDataParamFound, ErrorID.ESIXmlError, ErrorDetail.MissingConnectionParameter);
                 }
             } // DataType - PdoTypeEntry
 
@@ -603,11 +601,11 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                                 if (uiIndex == index)
                                 {
                                     DataTypeType dataTypeFound;
-                                    SubItemType subItemTypetypeFound;
+                                    SubItemType subItemTypeFound;
                                     // This resolves the object's type, through a subindex item if
                                     // present. It is true only when an enum data type is reached;
                                     // enum values then replace the int type.
-                                    if (GetDataType(objectItem.Type, subindex, objectList.DataTypes, out dataTypeFound, out subItemTypetypeFound))
+                                    if (GetDataType(objectItem.Type, subindex, objectList.DataTypes, out dataTypeFound, out subItemTypeFound))
                                     {
                                         // ProfileEnum
                                         List<params_facetTypeParamEnum_value> listEnums = new List<params_facetTypeParamEnum_value>();
@@ -645,7 +643,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                                     if (objectItem.Info != null)
                                     {
                                         ObjectInfoTypeSubItem subItemFound = null;
-                                        if (subItemTypetypeFound != null)
+                                        if (subItemTypeFound != null)
                                         {
                                             // search for name
                                             for (int i = 0; i < objectItem.Info.Items.Length; i++)
@@ -653,7 +651,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                                                 ObjectInfoTypeSubItem subItem = objectItem.Info.Items[i] as ObjectInfoTypeSubItem;
                                                 // Every sub-item with a matching name is examined.
                                                 // If several match, the last one wins.
-                                                if (subItem != null && subItem.Name == subItemTypetypeFound.Name)
+                                                if (subItem != null && subItem.Name == subItemTypeFound.Name)
                                                 {
                                                     subItemFound = subItem;
                                                 }
@@ -666,7 +664,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                                         else if (objectItem.Info.Items.Length > subindex && objectItem.Info.Items[subindex] is ObjectInfoTypeSubItem)
                                         {
                                             // search for sub index
-                                            subItemFound = objectItem.Info.Items[subindex] as ObjectInfoTypeSubItem; ;
+                                            subItemFound = objectItem.Info.Items[subindex] as ObjectInfoTypeSubItem;
                                         }
                                         else
                                         {
@@ -748,7 +746,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
 
                                     // copy read values to params list
                                     _exFactory.Assert(bMaxSpecified == bMinSpecified, ErrorID.ESIXmlError, ErrorDetail.InvalidMinMax);
-                                    if (bMinSpecified && bMaxSpecified != false)
+                                    if (bMinSpecified && bMaxSpecified)
                                     {
                                         params_facetTypeParamRange range = new params_facetTypeParamRange();
                                         range.lower = lMinValue;
@@ -882,13 +880,13 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                         byte tempbitvalue = (byte)(1 << (int)tempbit);
 
                         // data bit position [0 ... DataSize] 
-                        uint idx = bit % BITS_IN_BYTE;
-                        uint idx2 = bit / BITS_IN_BYTE;
-                        byte maskToCopy = (byte)(1 << (int)idx);
+                        uint databit = bit % BITS_IN_BYTE;
+                        uint databyte = bit / BITS_IN_BYTE;
+                        byte maskToCopy = (byte)(1 << (int)databit);
                         // Bits past the blob end or past the 8 bytes of the value are dropped.
-                        if (idx2 < byData.Length && temp.Length > tempbyte && (temp[tempbyte] & tempbitvalue) != 0)
+                        if (databyte < byData.Length && temp.Length > tempbyte && (temp[tempbyte] & tempbitvalue) != 0)
                         {
-                            byData[idx2] |= maskToCopy;
+                            byData[databyte] |= maskToCopy;
                         }
                         else
                         {
@@ -958,13 +956,13 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                 TestHelper.DoNothingButRespectCodingRules();
             }
 
-            params_facetTypeParam paramInfo1 = CreateImplicitParam(uiId, "Device Info", deviceInfo);
+            params_facetTypeParam paramDeviceInfo = CreateImplicitParam(uiId, "Device Info", deviceInfo);
             uiId++;
-            listParams.Add(paramInfo1);
+            listParams.Add(paramDeviceInfo);
 
-            params_facetTypeParam paramInfo2 = CreateImplicitParam(uiId, "Creator Info", creatorInfo);
+            params_facetTypeParam paramCreatorInfo = CreateImplicitParam(uiId, "Creator Info", creatorInfo);
             uiId++;
-            listParams.Add(paramInfo2);
+            listParams.Add(paramCreatorInfo);
 
             parametrization.param_list = listParams.ToArray();
 
@@ -1040,7 +1038,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1
                 case "bit8":
                 case "bitarr8":
                 case "sint":
-                    _exFactory.Assert(iBitLength == 8, ErrorID.ESIXmlError, ErrorDetail.DataTypeLengthMismatch);
+                    _exFactory.Assert(iBitLength == BITS_IN_BYTE, ErrorID.ESIXmlError, ErrorDetail.DataTypeLengthMismatch);
                     break;
                 case "int":
                 case "bitarr16":
