@@ -87,19 +87,19 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.EtherCATModule
 
         protected string GetOptionalAttribute(string attr) 
 	    {
-            string valvalue = null;
+            string val = null;
 
-            XmlNode attirbute = XmlNodeThis.Attributes.GetNamedItem(attr);
-            if (attirbute != null)
+            XmlNode attribute = XmlNodeThis.Attributes.GetNamedItem(attr);
+            if (attribute != null)
             {
-                valvalue = attirbute.Value.Trim(); 
+                val = attribute.Value.Trim(); 
             }
             else
             {
                 TestHelper.DoNothingButRespectCodingRules();
             }
 
-            return valvalue;
+            return val;
 	    }
 
         protected XmlNode SelectSingleNode(string path) 
@@ -355,10 +355,10 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.EtherCATModule
         public ProfileType(XmlNode node, ExceptionFactory exfactory)
             : base(node, exfactory)
         {
-            XmlNode objectnode = SelectOptionalSingleNode("Dictionary");
-            if (objectnode != null)
+            XmlNode dictionarynode = SelectOptionalSingleNode("Dictionary");
+            if (dictionarynode != null)
             {
-                this._dictionary = new DictionaryType(objectnode, Exfactory);
+                this._dictionary = new DictionaryType(dictionarynode, Exfactory);
             }
             else
             {
@@ -664,9 +664,7 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.EtherCATModule
         /// </summary>
         private byte[] HexBinary2Bytes(string hex)
         {
-            // The name suggests the opposite: true here means the conversion succeeded, and it
-            // becomes false on failure.
-            bool bErrorOccur = true;
+            bool bConverted = true;
             byte[] decoded = null;
             try
             {
@@ -677,9 +675,9 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.EtherCATModule
             }
             catch
             {
-                bErrorOccur = false;
+                bConverted = false;
             }
-            Assert(bErrorOccur, ErrorDetail.InvalidHexFormat);
+            Assert(bConverted, ErrorDetail.InvalidHexFormat);
             return decoded;
         }
 

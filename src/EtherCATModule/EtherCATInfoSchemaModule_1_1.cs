@@ -107,11 +107,11 @@ namespace PELTELOR.ElreVia.SafetyESIConverter.SK1.EtherCATModule
         {
             PdoType[] pdotypes = null;
 
-            XmlNode inputnode = SelectOptionalSingleNode("RxPdo");
-            if (inputnode != null)
+            XmlNode outputnode = SelectOptionalSingleNode("RxPdo");
+            if (outputnode != null)
             {
                 System.Collections.Generic.List<PdoType> pdolist = new System.Collections.Generic.List<PdoType>();
-                XmlNodeList nodelist = inputnode.SelectNodes("Entry");
+                XmlNodeList nodelist = outputnode.SelectNodes("Entry");
                 foreach (XmlNode node in nodelist)
                 {
                     pdolist.Add(new PdoType(node, Exfactory));
